@@ -1,0 +1,6 @@
+namespace SolteRex
+{
+    public class ClsSend
+    {
+    }
+}
