@@ -4,7 +4,7 @@ namespace SolteRex
 {
     public class IniFile
     {
-        public string path;
+        private string path;
 
         public IniFile(string INIPath)
         {
