@@ -96,9 +96,9 @@ namespace SolteRex
         }
         private string SaveToDB(string SecretKey, string Mobile, string message,string TransactionId,string TransactionDate)
         {
+            SqlConnection MyConnection = new SqlConnection();
             try
             {
-                SqlConnection MyConnection = new SqlConnection();
                 IniFile objConfigIniFile = new IniFile(Server.MapPath("~/Startup.ini"));
 
                 string en_info1 = objConfigIniFile.IniReadValue("info", "1"); //server name
@@ -115,7 +115,7 @@ namespace SolteRex
                 string pass = DecodeString(en_info4, PassToEncrypt);
                 string WhiteList = DecodeString(en_info5, PassToEncrypt);
                 string ServerIP = HttpContext.Current.Request.UserHostAddress;
-                string[] WhiteList1 = WhiteList.Split(';');
+                string[] WhiteList1 = WhiteList.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                 int MsgPriority = 0;
                 string WhiteIPsString= DecodeString(en_info8, PassToEncrypt);
                 string[] WhiteIPs1 = WhiteIPsString.Split(';');
@@ -225,6 +225,10 @@ namespace SolteRex
                 root.AppendChild(root2);
                 
                 return doc2.OuterXml;
+            }
+            finally
+            {
+                MyConnection.Close();
             }
 
 

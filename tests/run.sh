@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts the service as start.sh does, calls SendSMS over HTTP and checks its answers and the rows
+# Starts the service as start.sh does, calls SendSMS over HTTP and checks its answers, its connections and the rows
 # that the SQL Server stand-in prints; Startup.ini variants are written with the project's Simple3Des.
 cd "$(dirname "$0")/.."
 shopt -s lastpipe
@@ -33,6 +33,7 @@ setting 8 "192.0.2.1"
 post "" hello T5 | check "caller not listed fails" "$fail"
 setting 8 "192.0.2.1;127.0.0.1"
 post "" hello T6 | check "listed caller answers ok" "$(ok 4)"
+ss -Htn state established '( dport = :1433 )' | wc -l | check "calls hand their one connection back to the pool" "^1$"
 
 cs 'var e = d.EncryptData("a;b"); var s = new SolteRex.SMS(); print(s.DecodeString(e, "CONFIG_PASSPHRASE_PLACEHOLDER") + "|" + s.DecodeString(e, "other") + "|");' \
   | check "DecodeString reads Simple3Des values and gives \"\" under another passphrase" "^a;b\|\|$"
