@@ -34,12 +34,7 @@ namespace SolteRex
             byte[] keyBytes = Encoding.Unicode.GetBytes(key);
             byte[] hash = sha1.ComputeHash(keyBytes);
 
-            byte[] _hash = hash;
-            hash = new byte[(length - 1 + 1)];
-            if (_hash != null)
-            {               
-                Array.Copy(_hash, hash, Math.Min((length - 1 + 1), _hash.Length));
-            }
+            Array.Resize(ref hash, length);
             return hash;
         }
 
