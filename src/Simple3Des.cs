@@ -109,7 +109,7 @@ namespace SolteRex
                 string user = DecodeString(en_info3, PassToEncrypt);
                 string pass = DecodeString(en_info4, PassToEncrypt);
                 string WhiteList = DecodeString(en_info5, PassToEncrypt);
-                string ServerIP = HttpContext.Current.Request.UserHostAddress;
+                string CallerIP = HttpContext.Current.Request.UserHostAddress;
                 string[] WhiteList1 = WhiteList.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                 int MsgPriority = 0;
                 string WhiteIPsString= DecodeString(en_info8, PassToEncrypt);
@@ -126,7 +126,7 @@ namespace SolteRex
                 {
                     foreach(string IP in WhiteIPs1)
                     {
-                        if (IP == ServerIP)
+                        if (IP == CallerIP)
                         {
                             IpFound = true;
                             break;
