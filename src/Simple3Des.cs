@@ -174,19 +174,19 @@ namespace SolteRex
                 doc2.InsertBefore(dec, doc2.DocumentElement);
                 //Append the child to the document.
                 doc2.AppendChild(root);
-                XmlElement root1 = doc2.CreateElement("Status");
-                XmlElement root2 = doc2.CreateElement("PendingId");
+                XmlElement statusNode = doc2.CreateElement("Status");
+                XmlElement pendingIdNode = doc2.CreateElement("PendingId");
                 
 
                 // create the text node
                 XmlText text1 = doc2.CreateTextNode("ok");
-                root1.AppendChild(text1);
+                statusNode.AppendChild(text1);
 
                 XmlText text2 = doc2.CreateTextNode(pendingId.ToString());
-                root2.AppendChild(text2);
+                pendingIdNode.AppendChild(text2);
 
-                root.AppendChild(root1);
-                root.AppendChild(root2);
+                root.AppendChild(statusNode);
+                root.AppendChild(pendingIdNode);
 
 
                 return doc2.OuterXml;
@@ -205,19 +205,19 @@ namespace SolteRex
                 doc2.InsertBefore(dec, doc2.DocumentElement);
                 //Append the child to the document.
                 doc2.AppendChild(root);
-                XmlElement root1 = doc2.CreateElement("Status");
-                XmlElement root2 = doc2.CreateElement("PendingId");
+                XmlElement statusNode = doc2.CreateElement("Status");
+                XmlElement pendingIdNode = doc2.CreateElement("PendingId");
 
 
                 // create the text node
                 XmlText text1 = doc2.CreateTextNode("fail");
-                root1.AppendChild(text1);
+                statusNode.AppendChild(text1);
 
                 XmlText text2 = doc2.CreateTextNode("0");
-                root2.AppendChild(text2);
+                pendingIdNode.AppendChild(text2);
 
-                root.AppendChild(root1);
-                root.AppendChild(root2);
+                root.AppendChild(statusNode);
+                root.AppendChild(pendingIdNode);
                 
                 return doc2.OuterXml;
             }
